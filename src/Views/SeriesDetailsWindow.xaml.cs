@@ -99,7 +99,7 @@ namespace DraroDor.Views
             _seasons.Clear();
             try
             {
-                var url = $"https://api.themoviedb.org/3/tv/{_series.Id}?api_key={"YOUR_TMDB_API_KEY"}&language=ar-SA";
+                var url = $"{Services.TmdbService.BaseUrl}/tv/{_series.Id}?api_key={Services.TmdbService.ApiKey}&language=ar-SA";
                 var body = await Http.GetStringAsync(url);
                 using var doc = JsonDocument.Parse(body);
 
@@ -159,7 +159,7 @@ namespace DraroDor.Views
 
             try
             {
-                var url = $"https://api.themoviedb.org/3/tv/{_series.Id}/season/{season.SeasonNumber}?api_key={"YOUR_TMDB_API_KEY"}&language=ar-SA";
+                var url = $"{Services.TmdbService.BaseUrl}/tv/{_series.Id}/season/{season.SeasonNumber}?api_key={Services.TmdbService.ApiKey}&language=ar-SA";
                 var body = await Http.GetStringAsync(url);
                 using var doc = JsonDocument.Parse(body);
 
