@@ -36,6 +36,7 @@ public sealed class ExternalSubtitleService
     /// overlap.
     /// </summary>
     private readonly SemaphoreSlim _saveLock = new(1, 1);
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("DRARODOR_OPENSUBTITLES_URL") ?? "https://api.opensubtitles.com/api/v1";
 
     public ExternalSubtitleService(string openSubtitlesApiKey, string userAgent = "DraroDor v1.0", HttpClient? httpClient = null)
     {
@@ -95,11 +96,11 @@ public sealed class ExternalSubtitleService
         string searchUrl;
         if (isSeriesType && season.HasValue && episode.HasValue)
         {
-            searchUrl = $"https://api.opensubtitles.com/api/v1/subtitles?tmdb_id={tmdbId}&season_number={season.Value}&episode_number={episode.Value}&languages=ar";
+            searchUrl = $"{BaseUrl}/subtitles?tmdb_id={tmdbId}&season_number={season.Value}&episode_number={episode.Value}&languages=ar";
         }
         else
         {
-            searchUrl = $"https://api.opensubtitles.com/api/v1/subtitles?tmdb_id={tmdbId}&languages=ar";
+            searchUrl = $"{BaseUrl}/subtitles?tmdb_id={tmdbId}&languages=ar";
         }
 
         try
@@ -148,7 +149,7 @@ public sealed class ExternalSubtitleService
         // application/json.
         content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
-        using var resp = await _httpClient.PostAsync("https://api.opensubtitles.com/api/v1/download", content, cancellationToken);
+        using var resp = await _httpClient.PostAsync($"{BaseUrl}/download", content, cancellationToken);
         if (!resp.IsSuccessStatusCode)
             return null;
 
