@@ -36,6 +36,7 @@ namespace DraroDor.Services
             { "Movies", ("الأفلام", "Movies") },
             { "Series", ("المسلسلات", "Series") },
             { "Anime", ("الأنمي", "Anime") },
+            { "Live", ("البث المباشر", "Live TV") },
             { "Favorites", ("قائمتي", "My List") },
             { "Settings", ("الإعدادات", "Settings") },
 

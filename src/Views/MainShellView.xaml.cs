@@ -672,8 +672,8 @@ MainScrollViewer.ScrollToHome();
     }
     /// <summary>
     /// Clears and rebuilds every channel card each call. "sports" uses IsSportsChannel, "all" keeps
-    /// everything not blocked, and any other key needs an exact Kind match ignoring case. Example:
-    /// filter "tv" leaves out channels tagged "sports". Errors clear the count and show a warning.
+    /// everything not blocked, and any other key ("tv") keeps the channels that IsSportsChannel
+    /// does not match. Errors clear the count and show a warning.
     /// </summary>
     private void RenderLiveChannels()
     {
@@ -685,7 +685,7 @@ var filtered = (_liveFilter switch
             {
                 "sports" => _liveChannels.Where(c => c is not null && !IsReligiousChannel(c) && IsSportsChannel(c)),
                 "all" => _liveChannels.Where(c => c is not null && !IsReligiousChannel(c)),
-                _ => _liveChannels.Where(c => c is not null && !IsReligiousChannel(c) && string.Equals(c.Kind, _liveFilter, StringComparison.OrdinalIgnoreCase))
+                _ => _liveChannels.Where(c => c is not null && !IsReligiousChannel(c) && !IsSportsChannel(c))
             }).ToList();
 
             LiveCountText.Text = $"{filtered.Count} قناة";
