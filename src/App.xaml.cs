@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DraroDor;
+
+public partial class App : Application
+{
+}
