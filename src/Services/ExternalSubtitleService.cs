@@ -122,7 +122,8 @@ public sealed class ExternalSubtitleService
             }
 
             string? downloadLink = await RequestDownloadLinkAsync(fileId, cancellationToken);
-            // Unlike a failed search, a failed download request is cached as a miss.
+            // A download answer without a link is cached as a miss; a failed download status
+            // throws in RequestDownloadLinkAsync and, like a failed search, caches nothing.
             _urlCache[cacheKey] = string.IsNullOrWhiteSpace(downloadLink) ? "__NONE__" : downloadLink;
             _ = SaveCacheToDiskAsync();
             return downloadLink;
@@ -130,7 +131,7 @@ public sealed class ExternalSubtitleService
         catch
         {
             // Any exception returns null and caches nothing. This covers cancellation, malformed
-            // JSON and a file id that is not numeric.
+            // JSON, a file id that is not numeric and a failed download status.
             return null;
         }
     }
@@ -150,8 +151,7 @@ public sealed class ExternalSubtitleService
         content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
         using var resp = await _httpClient.PostAsync($"{BaseUrl}/download", content, cancellationToken);
-        if (!resp.IsSuccessStatusCode)
-            return null;
+        resp.EnsureSuccessStatusCode();
 
         string json = await resp.Content.ReadAsStringAsync(cancellationToken);
         using var doc = JsonDocument.Parse(json);

@@ -4,6 +4,7 @@
  * API over the data file tmdb.json, and the OpenSubtitles search and download API serving
  * sample.ar.srt. The activation RPC refuses every code, and nothing here fills Subscriptions, so
  * every account stays unpaid; only test code adds rows, through the StubServer object it starts.
+ * Test code can also set DownloadQuotaReached, so the download API refuses until it is cleared.
  */
 using System.Collections.Concurrent;
 using System.Text;
@@ -24,6 +25,8 @@ public sealed class StubServer
     private readonly JsonObject _data = (JsonObject)JsonNode.Parse(ReadResource("tmdb.json"))!;
 
     public ConcurrentBag<SubscriptionRow> Subscriptions { get; } = new();
+
+    public bool DownloadQuotaReached { get; set; }
 
     public WebApplication Build(string[] args)
     {
@@ -82,6 +85,8 @@ public sealed class StubServer
         subtitles.MapGet("/subtitles", SearchSubtitles);
         subtitles.MapPost("/download", async (HttpRequest req) =>
         {
+            if (DownloadQuotaReached)
+                return Results.Json(new { message = "Download quota reached." }, statusCode: 429);
             var body = await JsonNode.ParseAsync(req.Body);
             var fileId = body?["file_id"]?.GetValue<long>();
             return SubtitleFiles().Any(f => (long)f!["file_id"]! == fileId)

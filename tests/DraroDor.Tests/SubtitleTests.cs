@@ -4,12 +4,18 @@ using Xunit;
 namespace DraroDor.Tests;
 
 [Collection("stub")]
-public sealed class SubtitleTests
+public sealed class SubtitleTests(StubFixture fixture)
 {
     [Fact]
     public async Task Arabic_subtitle_is_found_downloaded_and_parsed()
     {
         var service = new ExternalSubtitleService("test-os-key");
+
+        // A refused download is not kept as a miss, so the next lookup finds the file.
+        fixture.Stub.DownloadQuotaReached = true;
+        var refused = await service.FindArabicSubtitleDownloadLinkAsync(550, "movie");
+        fixture.Stub.DownloadQuotaReached = false;
+        Assert.Null(refused);
 
         var link = await service.FindArabicSubtitleDownloadLinkAsync(550, "movie");
         Assert.EndsWith("/files/subtitles/9001.srt", link);
