@@ -48,7 +48,8 @@ namespace DraroDor.Views
     public partial class PlayerWindow : Window
     {
         /// <summary>
-        /// Injected page script that hides ad-like elements. A match is skipped if it is a video or
+        /// Injected page script that hides ad-like elements; the live page's own badge, whose id
+        /// contains "ad", is left out of the selector. A match is skipped if it is a video or
         /// contains one. Otherwise it is hidden when it floats (fixed, absolute or z-index above
         /// 50) or is a wide, short strip: visible, under 160px tall and over 200px wide. For
         /// example, a 728x90 banner is hidden, but a 150x90 box that is not floating stays. It runs
@@ -58,7 +59,7 @@ namespace DraroDor.Views
         private const string TvAdGuardInitScript = @"(() => {
     const hideAds = () => {
         const selectors = [
-            '[id*=""ad"" i]', '[class*=""ad-"" i]', '[class*=""ads"" i]',
+            '[id*=""ad"" i]:not(#liveBadgeBar)', '[class*=""ad-"" i]', '[class*=""ads"" i]',
             '[class*=""popup"" i]', '[id*=""popup"" i]', '[class*=""banner"" i]',
             '[class*=""overlay"" i]:not(video)', '[class*=""interstitial"" i]'
         ];
@@ -238,7 +239,8 @@ namespace DraroDor.Views
 
         /// <summary>
         /// Places the logo 22 by 18 units from the player's top-left corner. For example, Left 100
-        /// and Top 50 put it at 122, 68.
+        /// and Top 50 put it at 122, 68. Left and Top keep the restored bounds while the window is
+        /// maximized, so the screen position of its content is used then.
         /// </summary>
         private void UpdateWatermarkPosition()
         {
@@ -248,8 +250,12 @@ namespace DraroDor.Views
             const double marginX = 22;
             const double marginY = 18;
 
-            _watermarkOverlayWindow.Left = Left + marginX;
-            _watermarkOverlayWindow.Top = Top + marginY;
+            var origin = new Point(Left, Top);
+            if (WindowState == WindowState.Maximized && PresentationSource.FromVisual(this) is { CompositionTarget: { } target })
+                origin = target.TransformFromDevice.Transform(PointToScreen(new Point(0, 0)));
+
+            _watermarkOverlayWindow.Left = origin.X + marginX;
+            _watermarkOverlayWindow.Top = origin.Y + marginY;
         }
 
         /// <summary>
