@@ -197,6 +197,9 @@ namespace DraroDor.Views
                     episodes.Add(new EpisodeEntry(season.SeasonNumber, i, $"الحلقة {i}", string.Empty));
             }
 
+            // A response for a season that is no longer selected arrived late and is dropped.
+            if (SeasonsListBox.SelectedItem != season) return;
+
             // Sorted by number so the list does not depend on the response order; a new list
             // replaces the old one on each season change.
             EpisodesListBox.ItemsSource = episodes.OrderBy(x => x.EpisodeNumber).ToList();
