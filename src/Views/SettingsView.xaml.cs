@@ -55,6 +55,13 @@ public partial class SettingsView : UserControl
             return;
         }
 
+        // A failed or cancelled request leaves these cleared, not a previous load's values.
+        _isSubActive = false;
+        _subStart = null;
+        _subEnd = null;
+        _remainingDays = 0;
+        _devicesCount = 0;
+
         try
         {
             var status = await _supabase.CheckSubscriptionAsync(_cts.Token);
