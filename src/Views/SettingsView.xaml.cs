@@ -44,23 +44,19 @@ public partial class SettingsView : UserControl
         _cts?.Cancel();
         _cts = new CancellationTokenSource();
 
-        if (_supabase == null || string.IsNullOrWhiteSpace(_supabase.UserId))
-        {
-            _isSubActive = false;
-            _subStart = null;
-            _subEnd = null;
-            _remainingDays = 0;
-            _devicesCount = 0;
-            ApplyLocalization();
-            return;
-        }
-
-        // A failed or cancelled request leaves these cleared, not a previous load's values.
+        // Cleared first, so no user, or a failed or cancelled request, leaves no previous load's
+        // values.
         _isSubActive = false;
         _subStart = null;
         _subEnd = null;
         _remainingDays = 0;
         _devicesCount = 0;
+
+        if (_supabase == null || string.IsNullOrWhiteSpace(_supabase.UserId))
+        {
+            ApplyLocalization();
+            return;
+        }
 
         try
         {
