@@ -3,12 +3,6 @@
  * Each pairs an outcome flag with a message and carries no logic of its own.
  */
 using System;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows;
 
 namespace DraroDor.Services;
 
