@@ -560,8 +560,7 @@ namespace DraroDor.Services
             // again.
             if (root.TryGetProperty("expires_in", out var expiresInEl) && expiresInEl.TryGetInt64(out var expiresInSec))
             {
-                var now = DateTimeOffset.UtcNow;
-                TokenExpiresAt = now.AddSeconds(expiresInSec - 30);
+                TokenExpiresAt = DateTimeOffset.UtcNow.AddSeconds(expiresInSec - 30);
             }
 
             if (root.TryGetProperty("user", out var userEl) &&
