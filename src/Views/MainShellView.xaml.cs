@@ -92,7 +92,7 @@ public partial class MainShellView : UserControl
 
     /// <summary>
     /// One-based page of the last successful load and the page total reported for it;
-    /// LoadingPageAsync and the scroll handler compare them to decide whether more pages remain.
+    /// LoadPageAsync and the scroll handler compare them to decide whether more pages remain.
     /// </summary>
     private int _currentPage = 1;
     private int _totalPages = 1;
@@ -1136,7 +1136,7 @@ private void HoverCard_MouseLeave(object sender, MouseEventArgs e)
     /// </summary>
     private async void HoverCard_FavoriteToggled(object? sender, MediaItem item)
     {
-        var isFav = _favorites.Add(item.Id) ? true : false;
+        var isFav = _favorites.Add(item.Id);
         if (!isFav) _favorites.Remove(item.Id);
 
         HoverCard.SetFavoriteState(isFav);
@@ -1145,7 +1145,7 @@ private void HoverCard_MouseLeave(object sender, MouseEventArgs e)
         {
             try
             {
-                var mediaType = string.IsNullOrWhiteSpace(item.MediaType) ? "movie" : item.MediaType!;
+                var mediaType = string.IsNullOrWhiteSpace(item.MediaType) ? "movie" : item.MediaType;
                 await _supabase.ToggleFavoriteAsync(item.Id, mediaType, isFav);
             }
             catch { }
