@@ -567,7 +567,7 @@ namespace DraroDor.Views
         /// Creates the CoreWebView2 on first call. Later calls return early once initialization has
         /// completed with a core present.
         /// </summary>
-        private async System.Threading.Tasks.Task EnsurePlayerReadyAsync()
+        private async Task EnsurePlayerReadyAsync()
         {
             if (_webViewInitialized && PlayerWebView.CoreWebView2 != null)
                 return;
@@ -614,7 +614,7 @@ namespace DraroDor.Views
         /// <summary>
         /// Shows the overlay, makes sure WebView2 is ready, then navigates according to the mode.
         /// </summary>
-        private async System.Threading.Tasks.Task LoadSelectedMediaAsync()
+        private async Task LoadSelectedMediaAsync()
         {
             LoadingOverlay.Visibility = Visibility.Visible;
 
