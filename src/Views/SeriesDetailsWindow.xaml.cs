@@ -165,19 +165,19 @@ namespace DraroDor.Views
 
                 if (doc.RootElement.TryGetProperty("episodes", out var epsEl) && epsEl.ValueKind == JsonValueKind.Array)
                 {
-                    foreach (var e2 in epsEl.EnumerateArray())
+                    foreach (var ep in epsEl.EnumerateArray())
                     {
                         // Uses the same rule as seasons: entries without a positive number are
                         // skipped.
-                        var epNum = e2.TryGetProperty("episode_number", out var en) && en.TryGetInt32(out var n) ? n : 0;
+                        var epNum = ep.TryGetProperty("episode_number", out var en) && en.TryGetInt32(out var n) ? n : 0;
                         if (epNum <= 0) continue;
 
-                        var name = e2.TryGetProperty("name", out var nameEl) && nameEl.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(nameEl.GetString())
+                        var name = ep.TryGetProperty("name", out var nameEl) && nameEl.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(nameEl.GetString())
                             ? nameEl.GetString()!
                             : $"الحلقة {epNum}";
 
                         // An empty date leaves the second line of the episode template blank.
-                        var airDate = e2.TryGetProperty("air_date", out var aEl) && aEl.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(aEl.GetString())
+                        var airDate = ep.TryGetProperty("air_date", out var aEl) && aEl.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(aEl.GetString())
                             ? "تاريخ العرض: " + aEl.GetString()!
                             : string.Empty;
 
@@ -198,7 +198,7 @@ namespace DraroDor.Views
             }
 
             // A response for a season that is no longer selected arrived late and is dropped.
-            if (SeasonsListBox.SelectedItem != season) return;
+            if (!ReferenceEquals(SeasonsListBox.SelectedItem, season)) return;
 
             // Sorted by number so the list does not depend on the response order; a new list
             // replaces the old one on each season change.
@@ -230,7 +230,7 @@ namespace DraroDor.Views
             // The size 4 is the byte size of the int passed by reference, and the value 1 turns
             // dark mode on.
             DwmSetWindowAttribute(hwnd, DWMWA_USE_IMMERSIVE_DARK_MODE, ref value, 4);
-            int captionColor = unchecked((int)0x00140F0D);
+            int captionColor = 0x00140F0D;
             DwmSetWindowAttribute(hwnd, DWMWA_CAPTION_COLOR, ref captionColor, 4);
         }
     }

@@ -118,7 +118,7 @@ public partial class SettingsView : UserControl
         var safeUsername = !string.IsNullOrWhiteSpace(_supabase?.NumericUsername)
             ? _supabase.NumericUsername
             : !string.IsNullOrWhiteSpace(_supabase?.UserEmail)
-                ? _supabase!.UserEmail.Split('@')[0]
+                ? _supabase.UserEmail.Split('@')[0]
                 : "-";
         UsernameValueText.Text = safeUsername;
 
